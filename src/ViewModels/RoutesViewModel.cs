@@ -52,11 +52,18 @@ public partial class RoutesViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task CreateAsync()
+    private Task CreateAsync() => CreateRouteAsync(null, null);
+
+    /// <summary>
+    /// Opens the editor for a new route, prefilled by the traffic tab, and applies it. False when
+    /// the editor was cancelled.
+    /// </summary>
+    internal async Task<bool> CreateRouteAsync(string? preDomains, string? preCidrs)
     {
-        var built = await OpenEditorAsync(null);
-        if (built is null) return;
+        var built = await OpenEditorAsync(null, preDomains, preCidrs);
+        if (built is null) return false;
         await ApplyRouteAsync(built, isNew: true);
+        return true;
     }
 
     [RelayCommand]
@@ -97,7 +104,7 @@ public partial class RoutesViewModel : ViewModelBase
         finally { IsBusy = false; }
     }
 
-    private async Task<Route?> OpenEditorAsync(Route? edit)
+    private async Task<Route?> OpenEditorAsync(Route? edit, string? preDomains = null, string? preCidrs = null)
     {
         global::Avalonia.Controls.Window? owner = null;
         if (global::Avalonia.Application.Current?.ApplicationLifetime
@@ -110,7 +117,7 @@ public partial class RoutesViewModel : ViewModelBase
         var known = peerIds.Concat(new[] { "localhost", "drop" }).ToList();
 
         var vm = new RouteEditorViewModel();
-        vm.Initialize(known, edit);
+        vm.Initialize(known, edit, preDomains, preCidrs);
         var dlg = new Views.RouteEditorDialog(vm);
         // ShowDialog completes only when the dialog closes, so ResultRoute is read after the user
         // is done.

@@ -72,8 +72,9 @@ namespace RalleVik.Views
             CreateRowActionsTemplate("Routes", "Редактировать маршрут", "Удалить маршрут");
 
         /// <summary>
-        /// A row's DataContext is its item, so commands are reached through the element named Root
-        /// and its DataContext. listPath selects Peers or Routes.
+        /// A row's DataContext is its item, so commands are reached through the enclosing
+        /// ClusterView and its DataContext (a binding built in code has no name scope for Root).
+        /// listPath selects Peers or Routes.
         /// </summary>
         private static IDataTemplate CreateRowActionsTemplate(string listPath, string editTip, string removeTip) =>
             new FuncDataTemplate<object>((_, _) => new StackPanel
@@ -93,7 +94,10 @@ namespace RalleVik.Views
             var button = new Button { Content = icon };
             button.Classes.Add("icon");
             ToolTip.SetTip(button, tip);
-            button.Bind(Button.CommandProperty, new Binding(commandPath) { ElementName = "Root" });
+            button.Bind(Button.CommandProperty, new Binding(commandPath)
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ClusterView) },
+            });
             // An empty binding passes the row item itself as the command parameter.
             button.Bind(Button.CommandParameterProperty, new Binding());
             return button;

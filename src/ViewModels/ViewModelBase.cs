@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace RalleVik.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}

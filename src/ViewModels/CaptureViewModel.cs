@@ -104,33 +104,34 @@ public partial class CaptureViewModel : ViewModelBase
 
     private void Add(SessionEvent ev)
     {
-        var row = new CaptureRow
-        {
-            Time = ev.Time is null ? "" : ev.Time.ToDateTime().ToLocalTime().ToString("HH:mm:ss.fff"),
-            Side = ev.Side,
-            Reporter = ev.ReporterId,
-            Host = ev.Host,
-            IpPort = ev.Port != 0 ? $"{ev.Ip}:{ev.Port}" : ev.Ip,
-            Transport = ev.Transport,
-            Decision = ev.Decision,
-            Rule = ev.Rule,
-            Via = ev.Via,
-        };
-        _live.Add(row);
-        LiveCount = LiveView.Count;
-
         if (!string.IsNullOrWhiteSpace(ev.Host))
         {
             if (_hostIndex.TryGetValue(ev.Host, out var host)) host.Count++;
             else _hosts.Add(_hostIndex[ev.Host] = new HostRow { Host = ev.Host, Count = 1 });
             UniqueHostsCount = _hosts.Count;
         }
+        IpRow? ip = null;
         if (!string.IsNullOrWhiteSpace(ev.Ip))
         {
-            if (_ipIndex.TryGetValue((ev.Ip, ev.Port), out var ip)) ip.Count++;
-            else _ips.Add(_ipIndex[(ev.Ip, ev.Port)] = new IpRow { Ip = ev.Ip, Port = ev.Port, Count = 1 });
+            if (_ipIndex.TryGetValue((ev.Ip, ev.Port), out ip)) ip.Count++;
+            else _ips.Add(ip = _ipIndex[(ev.Ip, ev.Port)] = new IpRow { Ip = ev.Ip, Port = ev.Port, Count = 1 });
             UniqueIpsCount = _ips.Count;
         }
+
+        _live.Add(new CaptureRow
+        {
+            Time = ev.Time is null ? "" : ev.Time.ToDateTime().ToLocalTime().ToString("HH:mm:ss.fff"),
+            Side = ev.Side,
+            Reporter = ev.ReporterId,
+            Host = ev.Host,
+            // The grid shows the same ip:port form as the unique list.
+            IpPort = ip?.IpPort ?? "",
+            Transport = ev.Transport,
+            Decision = ev.Decision,
+            Rule = ev.Rule,
+            Via = ev.Via,
+        });
+        LiveCount = LiveView.Count;
     }
 
     private bool Matches(CaptureRow row)

@@ -32,6 +32,14 @@ public class CaptureTests
         var (h, capture) = await Opened();
         await using var _ = h;
         Assert.Equal(["alice-laptop", "edge-1", "exit-ams", "exit-fra"], capture.AvailableReporters.Select(r => r.PeerId));
+
+        // The window keeps one view for all clusters: another cluster chosen with this tab open lists its own.
+        h.Main.AddClusterCommand.Execute(null);
+        (h.Cluster.Settings.MasterAddr, h.Cluster.Settings.AdminToken) = (h.Url, Harness.AdminToken);
+        h.Cluster.Settings.SaveCommand.Execute(null);
+        h.Main.SelectedCluster = h.Main.Clusters[0];
+        h.Main.SelectedCluster = h.Main.Clusters[1];
+        await Harness.Until(() => h.Cluster.Capture.AvailableReporters.Count == 4);
     }
 
     [AvaloniaFact]

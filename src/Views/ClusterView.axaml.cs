@@ -39,4 +39,15 @@ public partial class ClusterView : UserControl
         if (sender is TabControl { SelectedItem: TabItem { Name: "TrafficTab" } } && DataContext is ClusterViewModel vm)
             _ = vm.Capture.LoadReportersAsync();
     }
+
+    /// <summary>
+    /// The main window keeps one view for all clusters and only hands it another one, so no tab
+    /// switch fires: with the traffic tab open, that cluster's reporters load here.
+    /// </summary>
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (this.FindControl<TabControl>("InnerTabs")!.SelectedItem is TabItem { Name: "TrafficTab" } && DataContext is ClusterViewModel vm)
+            _ = vm.Capture.LoadReportersAsync();
+    }
 }

@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Grpc.Core;
 using Pelnorex.Relay.V1;
 using RalleVik.Services;
@@ -21,6 +23,9 @@ public class RoutesTests
     private static async Task<RouteEditorViewModel> Editor(Harness h) =>
         (RouteEditorViewModel)(await h.Dialog<RouteEditorDialog>()).DataContext!;
 
+    private static TextBox IdField(RouteEditorDialog dialog) =>
+        dialog.GetLogicalDescendants().OfType<TextBox>().First();
+
     [AvaloniaFact]
     public async Task RefreshListsRoutesAndTheDefaultRoute()
     {
@@ -32,7 +37,7 @@ public class RoutesTests
     }
 
     [AvaloniaFact]
-    public async Task CreateChecksTheEditorThenTheMasterGivesTheId()
+    public async Task CreateChecksTheEditorThenSavesTheRouteUnderTheTypedId()
     {
         var (h, routes) = await Refreshed();
         await using var _ = h;
@@ -46,10 +51,11 @@ public class RoutesTests
         vm.ApplyCommand.Execute(null);
         Assert.Equal("Укажите хотя бы один домен или CIDR.", vm.ValidationError);
         vm.Domains = "example.net, .example.org";
+        IdField(await h.Dialog<RouteEditorDialog>()).Text = " video-eu ";
         vm.ApplyCommand.Execute(null);
         await creating;
 
-        Assert.Equal("route-1", routes.Items[2].Id);
+        Assert.Equal("video-eu", routes.Items[2].Id);
         Assert.Equal(("exit-fra", "example.net, .example.org"), (routes.Items[2].Peers, routes.Items[2].Domains));
         Assert.StartsWith("Загружено · policy v2", routes.StatusText);
     }
@@ -62,6 +68,7 @@ public class RoutesTests
         var editing = routes.EditRowCommand.ExecuteAsync(routes.Items[0]);
         var vm = await Editor(h);
         Assert.Equal(("media", ".video.example, cdn.example"), (vm.RouteId, vm.Domains));
+        Assert.True(IdField(await h.Dialog<RouteEditorDialog>()).IsReadOnly);
         vm.Cidrs = "198.51.100.0/24";
         vm.ApplyCommand.Execute(null);
         await editing;

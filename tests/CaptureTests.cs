@@ -129,7 +129,7 @@ public class CaptureTests
         vm.ApplyCommand.Execute(null);
         await adding;
 
-        Assert.StartsWith("Загружено · policy v2 · маршрутов: 3", capture.StatusText);
+        Assert.Equal("маршрут создан · policy v2", capture.StatusText);
         var route = h.Cluster.Routes.Items.Single(r => r.Id == "route-1");
         Assert.Equal(("exit-ams", "cdn.example"), (route.Peers, route.Domains));
     }

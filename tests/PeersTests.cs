@@ -121,7 +121,7 @@ public class PeersTests
         await vm.ApplyCommand.ExecuteAsync(null);
         await editing;
 
-        Assert.StartsWith("Загружено · policy v2", peers.StatusText);
+        Assert.Equal("OK · узел edge-1 обновлён (токен не менялся) · изменения tun_mtu/exit_listen/маскировки применятся после рестарта узла", peers.StatusText);
         Assert.Equal("203.0.113.8:8443", Row(peers, "edge-1").Addrs);
         using var master = h.Master();
         var stored = (await master.GetPolicyAsync()).Peers.Single(p => p.Id == "edge-1");

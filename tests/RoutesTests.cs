@@ -57,7 +57,14 @@ public class RoutesTests
 
         Assert.Equal("video-eu", routes.Items[2].Id);
         Assert.Equal(("exit-fra", "example.net, .example.org"), (routes.Items[2].Peers, routes.Items[2].Domains));
-        Assert.StartsWith("Загружено · policy v2", routes.StatusText);
+        Assert.Equal("маршрут создан · policy v2", routes.StatusText);
+
+        // A master that refuses the request leaves the editor closed and says why.
+        h.Cluster.Settings.AdminToken = "wrong";
+        h.Cluster.Settings.SaveCommand.Execute(null);
+        await routes.CreateCommand.ExecuteAsync(null);
+        Assert.StartsWith("Ошибка: Status(StatusCode=\"Unauthenticated\"", routes.StatusText);
+        Assert.Empty(h.Window.OwnedWindows);
     }
 
     [AvaloniaFact]

@@ -69,12 +69,12 @@ public partial class PeersViewModel : ViewModelBase
                 await foreach (var evt in _cp.WatchPeerStatusesAsync(ct))
                 {
                     // UI-obect access должен быть в Dispatcher.UIThread.
-                    var row = _allPeers.FirstOrDefault(r => r.Id == evt.PeerId);
-                    // Events for ids that are not in the loaded list are dropped until the next
-                    // refresh picks them up.
-                    if (row is null) continue;
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     {
+                        var row = _allPeers.FirstOrDefault(r => r.Id == evt.PeerId);
+                        // Events for ids that are not in the loaded list are dropped until the next
+                        // refresh picks them up.
+                        if (row is null) return;
                         row.IsOnline = evt.Online;
                         row.ActiveGatewayText = FormatActiveGateway(row, evt.ActiveDefaultGateway ?? "");
                         // This must follow the IsOnline assignment, because FormatMbps returns an
@@ -238,15 +238,21 @@ public partial class PeersViewModel : ViewModelBase
 
         var dialog = new PeerEditorDialog(vm);
         var owner = GetOwner();
-        // Without an owner the dialog is not modal. Show returns at once, so Result is checked
-        // before the user acts.
+        // Without an owner the dialog is not modal, so its closing is awaited before Result is
+        // checked.
         if (owner is not null) await dialog.ShowDialog(owner);
-        else dialog.Show();
+        else
+        {
+            var closed = new TaskCompletionSource();
+            dialog.Closed += (_, _) => closed.TrySetResult();
+            dialog.Show();
+            await closed.Task;
+        }
 
         // A null Result means nothing was applied, so there is no status message and no refresh.
         if (vm.Result is null) return;
-        StatusText = "OK · узел " + vm.Result.Id + " зарегистрирован";
         await RefreshAsync();
+        StatusText = "OK · узел " + vm.Result.Id + " зарегистрирован";
     }
 
     [RelayCommand]
@@ -308,7 +314,13 @@ public partial class PeersViewModel : ViewModelBase
         var dialog = new PeerEditorDialog(vm);
         var owner = GetOwner();
         if (owner is not null) await dialog.ShowDialog(owner);
-        else dialog.Show();
+        else
+        {
+            var closed = new TaskCompletionSource();
+            dialog.Closed += (_, _) => closed.TrySetResult();
+            dialog.Show();
+            await closed.Task;
+        }
 
         if (vm.Result is null) return;
         // Сервер: tun_mtu/exit_listen/camouflage применятся только после рестарта узла —
@@ -316,8 +328,8 @@ public partial class PeersViewModel : ViewModelBase
         var hint = vm.Result.Kind == "server"
             ? " · изменения tun_mtu/exit_listen/маскировки применятся после рестарта узла"
             : "";
-        StatusText = "OK · узел " + vm.Result.Id + " обновлён (токен не менялся)" + hint;
         await RefreshAsync();
+        StatusText = "OK · узел " + vm.Result.Id + " обновлён (токен не менялся)" + hint;
     }
 
     [RelayCommand]
@@ -333,8 +345,8 @@ public partial class PeersViewModel : ViewModelBase
         try
         {
             await _cp.RevokePeerAsync(row.Id);
-            StatusText = "Удалён " + row.Id;
             await RefreshAsync();
+            StatusText = "Удалён " + row.Id;
         }
         catch (Exception ex) { StatusText = "Ошибка удаления: " + ex.Message; }
         finally { IsBusy = false; }

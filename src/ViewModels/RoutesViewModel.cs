@@ -56,7 +56,7 @@ public partial class RoutesViewModel : ViewModelBase
 
     /// <summary>
     /// Opens the editor for a new route, prefilled by the traffic tab, and applies it. False when
-    /// the editor was cancelled.
+    /// the editor was cancelled or the peers could not be read.
     /// </summary>
     internal async Task<bool> CreateRouteAsync(string? preDomains, string? preCidrs)
     {
@@ -97,8 +97,8 @@ public partial class RoutesViewModel : ViewModelBase
             // The version sent is the one read above, so the write is based on the same snapshot
             // the remaining routes came from.
             var nv = await _cp.UpdatePolicyAsync(cur.Version, updated);
-            StatusText = $"маршрут {id} удалён · policy v{nv}";
             await RefreshAsync();
+            StatusText = $"маршрут {id} удалён · policy v{nv}";
         }
         catch (Exception ex) { StatusText = "Ошибка: " + ex.Message; }
         finally { IsBusy = false; }
@@ -112,7 +112,9 @@ public partial class RoutesViewModel : ViewModelBase
             owner = cd.MainWindow;
 
         // Peers are fetched again so the editor lists the current peer set, not the grid's.
-        var peerIds = (await _cp.GetPolicyAsync()).Peers.Select(p => p.Id).ToList();
+        List<string> peerIds;
+        try { peerIds = (await _cp.GetPolicyAsync()).Peers.Select(p => p.Id).ToList(); }
+        catch (Exception ex) { StatusText = "Ошибка: " + ex.Message; return null; }
         // "localhost" and "drop" are offered as targets beside the policy's own peers.
         var known = peerIds.Concat(new[] { "localhost", "drop" }).ToList();
 
@@ -122,7 +124,13 @@ public partial class RoutesViewModel : ViewModelBase
         // ShowDialog completes only when the dialog closes, so ResultRoute is read after the user
         // is done.
         if (owner is not null) await dlg.ShowDialog(owner);
-        else dlg.Show();
+        else
+        {
+            var closed = new TaskCompletionSource();
+            dlg.Closed += (_, _) => closed.TrySetResult();
+            dlg.Show();
+            await closed.Task;
+        }
         return vm.ResultRoute;
     }
 
@@ -154,10 +162,10 @@ public partial class RoutesViewModel : ViewModelBase
                 if (!found) updated.Routes.Add(newRoute);
             }
             var nv = await _cp.UpdatePolicyAsync(cur.Version, updated);
+            await RefreshAsync();
             StatusText = isNew
                 ? $"маршрут создан · policy v{nv}"
                 : $"маршрут {newRoute.Id} применён · policy v{nv}";
-            await RefreshAsync();
         }
         catch (Exception ex) { StatusText = "Ошибка: " + ex.Message; }
         finally { IsBusy = false; }
@@ -190,8 +198,8 @@ public partial class RoutesViewModel : ViewModelBase
             localRoute.Domains.Add(".lan");
             updated.Routes.Add(localRoute);
             var nv = await _cp.UpdatePolicyAsync(cur.Version, updated);
-            StatusText = $"Локальный маршрут добавлен · policy v{nv}";
             await RefreshAsync();
+            StatusText = $"Локальный маршрут добавлен · policy v{nv}";
         }
         catch (Exception ex) { StatusText = "Ошибка: " + ex.Message; }
         finally { IsBusy = false; }
@@ -245,14 +253,20 @@ public partial class RoutesViewModel : ViewModelBase
 
             var dlg = new Views.DefaultRouteEditorDialog(vm);
             if (owner is not null) await dlg.ShowDialog(owner);
-            else dlg.Show();
+            else
+            {
+                var closed = new TaskCompletionSource();
+                dlg.Closed += (_, _) => closed.TrySetResult();
+                dlg.Show();
+                await closed.Task;
+            }
 
             // A null mode means nothing is sent.
             if (vm.ResultMode is not null)
             {
                 var nv = await _cp.UpdateDefaultRouteAsync((DefaultMode)vm.ResultMode, vm.ResultPeers);
-                StatusText = $"маршрут по умолчанию обновлён · policy v{nv}";
                 await RefreshAsync();
+                StatusText = $"маршрут по умолчанию обновлён · policy v{nv}";
             }
         }
         catch (Exception ex) { StatusText = "Ошибка: " + ex.Message; }

@@ -2,128 +2,86 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Avalonia.Platform.Storage;
-using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnorex.Relay.V1;
-using RalleVik.Services;
 
 namespace RalleVik.ViewModels;
 
-/// <summary>Строка списка шлюзов: порядковый номер и peer.</summary>
-public partial class GatewayRow : ViewModelBase
+public partial class RouteEditorViewModel : ViewModelBase
 {
     [ObservableProperty]
-    private int _order;
-
-    public string PeerId { get; init; } = "";
-}
-
-/// <summary>Редактор маршрута по умолчанию: relay через шлюзы по порядку, direct или drop.</summary>
-public partial class DefaultRouteEditorViewModel : ViewModelBase
-{
-    [ObservableProperty]
-    private bool _isRelay = true;
+    private string _dialogTitle = "Новый маршрут";
 
     [ObservableProperty]
-    private bool _isDirect;
+    private string _routeId = "";
 
     [ObservableProperty]
-    private bool _isDrop;
+    private bool _isEditMode;
+
+    [ObservableProperty]
+    private string _domains = "";
+
+    [ObservableProperty]
+    private string _cidrs = "";
 
     [ObservableProperty]
     private string _validationError = "";
 
-    public ObservableCollection<GatewayRow> Gateways { get; } = new();
-
-    public ObservableCollection<string> AvailablePeers { get; } = new();
+    /// <summary>Список чекбоксов узлов.</summary>
+    public ObservableCollection<PeerOption> AvailablePeers { get; } = new();
 
     /// <summary>
-    /// Null means the dialog was cancelled. A value is set only by a successful Apply.
+    /// Результат диалога: если null — пользователь отменил.
     /// </summary>
-    public DefaultMode? ResultMode { get; private set; }
+    public Route? ResultRoute { get; private set; }
 
-    public IReadOnlyList<string> ResultPeers { get; private set; } = new List<string>();
-
+    /// <summary>Закрыть окно.</summary>
     public Action? Closing;
 
-    public void Initialize(IEnumerable<string> exitCapablePeers, string currentMode, IEnumerable<string> currentPeers)
+    public RouteEditorViewModel()
     {
-        // Exactly one mode flag is true. An unrecognised mode falls back to relay.
-        IsRelay = currentMode == "relay";
-        IsDirect = currentMode == "direct";
-        IsDrop = currentMode == "drop";
-        if (!IsRelay && !IsDirect && !IsDrop)
-            IsRelay = true;
+    }
 
-        Gateways.Clear();
-        foreach (var peer in currentPeers)
-            Gateways.Add(new GatewayRow { PeerId = peer });
-        Renumber();
+    /// <param name="allPeerIds">Все доступные peer_id.</param>
+    /// <param name="edit">Существующий маршрут для редактирования или null для новой записи.</param>
+    public void Initialize(IEnumerable<string> allPeerIds, Route? edit, string? preDomains = null, string? preCidrs = null)
+    {
+        // A new route starts with no peers ticked; an edited one ticks its existing peers.
+        var selected = edit?.Peers.ToHashSet() ?? new HashSet<string>();
 
-        // Peers already in the gateway list are left out of the picker, and the rest are sorted.
-        var inList = Gateways.Select(g => g.PeerId).ToHashSet();
+        // Clearing first keeps a reused dialog from stacking options from an earlier call.
         AvailablePeers.Clear();
-        foreach (var peer in exitCapablePeers.Where(p => !inList.Contains(p)).OrderBy(p => p))
-            AvailablePeers.Add(peer);
-    }
-
-    private void Renumber()
-    {
-        // Order is 1-based and follows list position, so three rows get 1, 2, 3. Every change to
-        // the list must call this.
-        for (var i = 0; i < Gateways.Count; i++)
-            Gateways[i].Order = i + 1;
-    }
-
-    [RelayCommand]
-    private void AddGateway(string? peerId)
-    {
-        if (string.IsNullOrWhiteSpace(peerId)) return;
-        // A peer can appear in the gateway list only once.
-        if (Gateways.Any(g => g.PeerId == peerId)) return;
-        Gateways.Add(new GatewayRow { PeerId = peerId });
-        AvailablePeers.Remove(peerId);
-        Renumber();
-    }
-
-    [RelayCommand]
-    private void RemoveGateway(GatewayRow? row)
-    {
-        if (row is null) return;
-        // A row that is not in the list is ignored, so its peer is not added to the picker twice.
-        if (!Gateways.Remove(row)) return;
-        AvailablePeers.Add(row.PeerId);
-        // The picker is rebuilt to keep it sorted after the returned peer is added at the end.
-        var sorted = AvailablePeers.OrderBy(p => p).ToList();
-        AvailablePeers.Clear();
-        foreach (var peer in sorted)
-            AvailablePeers.Add(peer);
-        Renumber();
-    }
-
-    [RelayCommand]
-    private void MoveUp(GatewayRow? row)
-    {
-        if (row is null) return;
-        var idx = Gateways.IndexOf(row);
-        if (idx > 0)
+        // Sorting by id gives a stable checkbox order, which also sets the order of Peers in the
+        // result.
+        foreach (var peer in allPeerIds.OrderBy(p => p))
         {
-            Gateways.Move(idx, idx - 1);
-            Renumber();
+            AvailablePeers.Add(new PeerOption
+            {
+                PeerId = peer,
+                IsSelected = selected.Contains(peer),
+            });
         }
-    }
 
-    [RelayCommand]
-    private void MoveDown(GatewayRow? row)
-    {
-        if (row is null) return;
-        var idx = Gateways.IndexOf(row);
-        if (idx >= 0 && idx < Gateways.Count - 1)
+        ValidationError = "";
+
+        if (edit == null)
         {
-            Gateways.Move(idx, idx + 1);
-            Renumber();
+            DialogTitle = "Новый маршрут";
+            RouteId = "";
+            IsEditMode = false;
+
+            Domains = preDomains ?? "";
+            Cidrs = preCidrs ?? "";
+        }
+        else
+        {
+            DialogTitle = $"Редактирование маршрута id={edit.Id}";
+            RouteId = edit.Id;
+            IsEditMode = true;
+            // Joining with commas matches the split in Apply, so an unchanged edit round-trips.
+            Domains = string.Join(", ", edit.Domains);
+            Cidrs = string.Join(", ", edit.Cidrs);
         }
     }
 
@@ -131,56 +89,53 @@ public partial class DefaultRouteEditorViewModel : ViewModelBase
     private void Apply()
     {
         ValidationError = "";
-        if (IsRelay)
+
+        var peers = AvailablePeers.Where(o => o.IsSelected).Select(o => o.PeerId).ToList();
+        if (peers.Count == 0)
         {
-            // Relay with no gateways is rejected. The dialog stays open and the previous results
-            // are kept.
-            if (Gateways.Count == 0)
-            {
-                ValidationError = "Для режима relay выберите хотя бы один шлюз (иначе выберите режим «drop»).";
-                return;
-            }
-            ResultMode = DefaultMode.Relay;
-            // The order of this list is the relay order.
-            ResultPeers = Gateways.Select(g => g.PeerId).ToList();
+            ValidationError = "Выберите хотя бы один узел (peer).";
+            return;
         }
-        else if (IsDirect)
+
+        // Blanks are dropped and entries trimmed: "a, ,b " gives ["a","b"]; duplicates stay.
+        var domainsList = (Domains ?? "")
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .ToList();
+        var cidrsList = (Cidrs ?? "")
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .ToList();
+
+        // Either domains or CIDRs alone is enough; only both empty is rejected.
+        if (domainsList.Count == 0 && cidrsList.Count == 0)
         {
-            ResultMode = DefaultMode.Direct;
-            ResultPeers = new List<string>();
+            ValidationError = "Укажите хотя бы один домен или CIDR.";
+            return;
         }
-        else
+
+        var result = new Route
         {
-            ResultMode = DefaultMode.Drop;
-            ResultPeers = new List<string>();
-        }
+            Id = (RouteId ?? "").Trim(),
+        };
+
+        foreach (var p in peers)
+            result.Peers.Add(p);
+
+        foreach (var d in domainsList)
+            result.Domains.Add(d);
+
+        foreach (var c in cidrsList)
+            result.Cidrs.Add(c);
+
+        // The result is set before Closing so the close handler can read it.
+        ResultRoute = result;
         Closing?.Invoke();
     }
 
     [RelayCommand]
     private void Cancel()
     {
-        ResultMode = null;
+        // Null is the cancel signal for the caller.
+        ResultRoute = null;
         Closing?.Invoke();
     }
-}
-
-/// <summary>Результат формы регистрации/привязки peer-ноды.</summary>
-public sealed class PeerEditorResult
-{
-    public string Id { get; init; } = "";
-    public string Kind { get; init; } = "client";
-    public string Addrs { get; init; } = "";
-    public bool Edge { get; init; }
-    public bool Exit { get; init; }
-    public string ExitListen { get; init; } = "";
-    public string Camouflage { get; init; } = "none";
-    public string Upstream { get; init; } = "";
-    public string TunAddress { get; init; } = "";
-    public int TunMtu { get; init; } = 1420;
-    public string TunName { get; init; } = "";
-    public bool Master { get; init; }
-    public bool Admin { get; init; }
-    public string DnsListen { get; init; } = "";
-    public string DnsUpstream { get; init; } = "";
 }

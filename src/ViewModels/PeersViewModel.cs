@@ -49,7 +49,7 @@ public partial class PeersViewModel : ViewModelBase
 
     /// <summary>Фоновый gRPC-стрим WatchPeerStatuses: рефлектит онлайн-статус и активный шлюз
     /// агентов в строках в реальном времени, без опроса.</summary>
-    public void StartWatchingStatusesAsync(CancellationToken externalCt = default)
+    public void StartWatchingStatuses(CancellationToken externalCt = default)
     {
         // Перезапуск стрима — после Refresh (policy могла смениться, карта id→host устарела).
         _watchCts?.Cancel();
@@ -137,7 +137,7 @@ public partial class PeersViewModel : ViewModelBase
 
             // Rows were just replaced and the id→host map rebuilt, so the stream is restarted to
             // update the new row objects.
-            StartWatchingStatusesAsync();
+            StartWatchingStatuses();
 
             // This is not awaited: the status line and IsBusy are released first, and versions
             // fill in as the agents answer.
@@ -298,13 +298,13 @@ public partial class PeersViewModel : ViewModelBase
 
                 // Peer order is kept; only the entry whose id matches is swapped for the edited
                 // peer.
-                var p2 = new Policy { Version = p.Version, Default = p.Default };
+                var updated = new Policy { Version = p.Version, Default = p.Default };
                 foreach (var peerInList in p.Peers)
-                    p2.Peers.Add(peerInList.Id == r.Id ? edited : peerInList);
+                    updated.Peers.Add(peerInList.Id == r.Id ? edited : peerInList);
                 // Routes must be copied explicitly, or the new policy would be written without
                 // them.
-                p2.Routes.AddRange(p.Routes);
-                await _cp.UpdatePolicyAsync(p.Version, p2);
+                updated.Routes.AddRange(p.Routes);
+                await _cp.UpdatePolicyAsync(p.Version, updated);
                 return null;
             }
             catch (Grpc.Core.RpcException rex) { return FormatRpcError(rex); }

@@ -31,7 +31,7 @@ public partial class MainWindowViewModel : ViewModelBase
             Clusters.Add(new ClusterViewModel(cfg, PersistStore));
         // Clamps a stale or corrupt saved index into range. With 2 clusters, ActiveIndex 5 gives 1
         // and -3 gives 0.
-        var initial = System.Math.Min(System.Math.Max(0, _store.ActiveIndex), Clusters.Count - 1);
+        var initial = Math.Min(Math.Max(0, _store.ActiveIndex), Clusters.Count - 1);
         SelectedCluster = Clusters[initial];
     }
 

@@ -68,7 +68,7 @@ public partial class PeersViewModel : ViewModelBase
             {
                 await foreach (var evt in _cp.WatchPeerStatusesAsync(ct))
                 {
-                    // UI-obect access должен быть в Dispatcher.UIThread.
+                    // UI-object access должен быть в Dispatcher.UIThread.
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     {
                         var row = _allPeers.FirstOrDefault(r => r.Id == evt.PeerId);
@@ -269,7 +269,7 @@ public partial class PeersViewModel : ViewModelBase
 
         // The policy is read again because the row lacks tun, camouflage, edge and token-hash
         // fields.
-        var existing = System.Linq.Enumerable.FirstOrDefault(policy.Peers, p => p.Id == row.Id);
+        var existing = policy.Peers.FirstOrDefault(p => p.Id == row.Id);
         if (existing is null) { StatusText = "Узел «" + row.Id + "» уже удалён."; return; }
 
         var camouflage = existing.Camouflage?.Mode switch

@@ -106,9 +106,9 @@ public partial class RoutesViewModel : ViewModelBase
 
     private async Task<Route?> OpenEditorAsync(Route? edit, string? preDomains = null, string? preCidrs = null)
     {
-        global::Avalonia.Controls.Window? owner = null;
-        if (global::Avalonia.Application.Current?.ApplicationLifetime
-                is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime cd)
+        Avalonia.Controls.Window? owner = null;
+        if (Avalonia.Application.Current?.ApplicationLifetime
+                is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime cd)
             owner = cd.MainWindow;
 
         // Peers are fetched again so the editor lists the current peer set, not the grid's.
@@ -246,9 +246,9 @@ public partial class RoutesViewModel : ViewModelBase
             var vm = new DefaultRouteEditorViewModel();
             vm.Initialize(exits, modeStr, d?.Peers.ToList() ?? new List<string>());
 
-            global::Avalonia.Controls.Window? owner = null;
-            if (global::Avalonia.Application.Current?.ApplicationLifetime
-                    is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime cd)
+            Avalonia.Controls.Window? owner = null;
+            if (Avalonia.Application.Current?.ApplicationLifetime
+                    is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime cd)
                 owner = cd.MainWindow;
 
             var dlg = new Views.DefaultRouteEditorDialog(vm);
